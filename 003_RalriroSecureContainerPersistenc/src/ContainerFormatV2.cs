@@ -1,0 +1,52 @@
+using System.Buffers.Binary;
+
+namespace Ralriro.SecureContainer.Persistence;
+
+/// <summary>
+/// V2 adds a failed-unlock count and a lockout time inside the footer.
+/// </summary>
+public static class ContainerFormatV2
+{
+    public const int FormatVersion = 2;
+
+    /// <summary>
+    /// 15 chars plus the literal's terminator make 16 bytes, the same magic length IsKnownMagic
+    /// compares.
+    /// </summary>
+    public static readonly byte[] Magic = "RALRIRO-MKV-V2\0"u8.ToArray();
+
+    public static class FooterOffsets
+    {
+        /// <summary>
+        /// 4-byte unsigned count at 64, then 8-byte signed Unix time at 68, both little-endian.
+        /// </summary>
+        public const int BfFailedCount = 64;
+        public const int BfLockedUntilUnix = 68;
+    }
+
+    public static bool IsKnownMagic(ReadOnlySpan<byte> headerStart)
+    {
+        return headerStart.Length >= 16
+            && (headerStart.Slice(0, 16).SequenceEqual(ContainerFormatV1.Magic)
+                || headerStart.Slice(0, 16).SequenceEqual(Magic));
+    }
+
+    public static (uint FailedCount, long LockedUntilUnix) ReadBfFromFooter(ReadOnlySpan<byte> footer)
+    {
+        if (footer.Length < 4096)
+            throw new ArgumentException("footer must be at least 4 KiB.", nameof(footer));
+
+        uint failedCount = BinaryPrimitives.ReadUInt32LittleEndian(footer[FooterOffsets.BfFailedCount..]);
+        long lockedUntilUnix = BinaryPrimitives.ReadInt64LittleEndian(footer[FooterOffsets.BfLockedUntilUnix..]);
+        return (failedCount, lockedUntilUnix);
+    }
+
+    public static void WriteBfIntoFooter(Span<byte> footer, uint failedCount, long lockedUntilUnix)
+    {
+        if (footer.Length < 4096)
+            throw new ArgumentException("footer must be at least 4 KiB.", nameof(footer));
+
+        BinaryPrimitives.WriteUInt32LittleEndian(footer[FooterOffsets.BfFailedCount..], failedCount);
+        BinaryPrimitives.WriteInt64LittleEndian(footer[FooterOffsets.BfLockedUntilUnix..], lockedUntilUnix);
+    }
+}
