@@ -49,6 +49,7 @@ public sealed partial class MkvCmac : IDisposable
     public void Update(ReadOnlySpan<byte> data)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
+        Span<byte> xored = stackalloc byte[_blockSize];
         while (!data.IsEmpty)
         {
             int take = Math.Min(_blockSize - _bufferLen, data.Length);
@@ -60,12 +61,35 @@ public sealed partial class MkvCmac : IDisposable
             // with K1 or K2 in Finish.
             if (_bufferLen == _blockSize && !data.IsEmpty)
             {
-                Span<byte> xored = stackalloc byte[_blockSize];
                 for (int i = 0; i < _blockSize; i++) xored[i] = (byte)(_buffer[i] ^ _x[i]);
                 _cipher.EncryptBlock(xored, _x);
                 _bufferLen = 0;
             }
         }
+    }
+
+    /// <summary>
+    /// Completes the tag over everything passed to Update: a full last block is mixed with K1,
+    /// a short or empty one is padded with 0x80 then zeros and mixed with K2. Resets afterwards.
+    /// </summary>
+    public void Finish(Span<byte> tag)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (tag.Length != _blockSize)
+            throw new ArgumentException($"tag must be {_blockSize} bytes.", nameof(tag));
+
+        Span<byte> last = stackalloc byte[_blockSize];
+        _buffer.AsSpan(0, _bufferLen).CopyTo(last);
+        byte[] subkey = _k1;
+        if (_bufferLen < _blockSize)
+        {
+            last[_bufferLen] = 0x80;
+            subkey = _k2;
+        }
+        for (int i = 0; i < _blockSize; i++) last[i] ^= (byte)(subkey[i] ^ _x[i]);
+        _cipher.EncryptBlock(last, tag);
+        CryptographicOperations.ZeroMemory(last);
+        Reset();
     }
 
     public byte[] ComputeTag(ReadOnlySpan<byte> message)

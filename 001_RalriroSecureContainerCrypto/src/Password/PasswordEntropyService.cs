@@ -27,9 +27,9 @@ public static class PasswordEntropyService
         if (password.Any(c => char.IsLetterOrDigit(c) == false))
             charsetSize += 32;
 
-        // Math.Pow overflows to infinity for long passwords, e.g. 94^200, and log2 then returns
-        // infinity; "aA1!" gives 4 * log2(94) ≈ 26.2.
-        return Math.Log2(Math.Pow(charsetSize, password.Length));
+        // log2(pool^length) taken as length * log2(pool), which stays finite for long passwords;
+        // "aA1!" gives 4 * log2(94) ≈ 26.2.
+        return password.Length * Math.Log2(charsetSize);
     }
 
     public static string GetStrength(double entropy) =>

@@ -32,7 +32,7 @@ public static class PlatformCryptoSeal
         // key and reveals nothing secret.
         var fingerprint = ComputeDeviceFingerprint(rsa);
         return new SealResult(
-            PlatformSealedCipher: ciphertext,
+            Ciphertext: ciphertext,
             DeviceFingerprint: fingerprint,
             KeyName: keyName,
             Algorithm: "rsa-oaep-sha256/tpm-platform");
