@@ -10,8 +10,7 @@ public static class ContainerFormatV2
     public const int FormatVersion = 2;
 
     /// <summary>
-    /// 15 chars plus the literal's terminator make 16 bytes, the same magic length IsKnownMagic
-    /// compares.
+    /// 15 bytes: a u8 literal's terminator is not part of it, so byte 15 of the header stays zero.
     /// </summary>
     public static readonly byte[] Magic = "RALRIRO-MKV-V2\0"u8.ToArray();
 
@@ -27,8 +26,8 @@ public static class ContainerFormatV2
     public static bool IsKnownMagic(ReadOnlySpan<byte> headerStart)
     {
         return headerStart.Length >= 16
-            && (headerStart.Slice(0, 16).SequenceEqual(ContainerFormatV1.Magic)
-                || headerStart.Slice(0, 16).SequenceEqual(Magic));
+            && (headerStart.Slice(0, ContainerFormatV1.Magic.Length).SequenceEqual(ContainerFormatV1.Magic)
+                || headerStart.Slice(0, Magic.Length).SequenceEqual(Magic));
     }
 
     public static (uint FailedCount, long LockedUntilUnix) ReadBfFromFooter(ReadOnlySpan<byte> footer)

@@ -11,7 +11,7 @@ namespace Ralriro.SecureContainer.Persistence;
 /// </summary>
 /// <remarks>
 /// Envelope layout:
-///   magic      16 bytes   "RALRIRO-ENV-V1\0"
+///   magic      16 bytes   "RALRIRO-ENV-V1\0" (15 bytes) and a zero byte
 ///   algorithm   1 byte    1 = AES-128, 2 = AES-256
 ///   reserved    1 byte    0
 ///   nameLen     2 bytes   uint16 LE — UTF-8 length of original filename (so we can restore it)
@@ -23,7 +23,7 @@ namespace Ralriro.SecureContainer.Persistence;
 /// </remarks>
 public static class EnvelopeCodec
 {
-    static readonly byte[] Magic = "RALRIRO-ENV-V1\0"u8.ToArray();     // 16 bytes incl. NUL
+    static readonly byte[] Magic = "RALRIRO-ENV-V1\0"u8.ToArray();     // 15 bytes; MagicLen's 16th stays 0
     static readonly byte[] SealInfo = "ralriro-envelope-seal-v1"u8.ToArray();
 
     const int MagicLen = 16;
@@ -34,7 +34,7 @@ public static class EnvelopeCodec
     /// True iff the file starts with the envelope magic. Cheap — reads only the magic.
     /// </summary>
     public static bool LooksLikeEnvelope(ReadOnlySpan<byte> head) =>
-        head.Length >= MagicLen && head[..MagicLen].SequenceEqual(Magic);
+        head.Length >= MagicLen && head[..Magic.Length].SequenceEqual(Magic);
 
     /// <summary>Seal <paramref name="payload"/> under <paramref name="dek"/>, embedding <paramref name="filename"/> in the header so the original extension survives the round trip.</summary>
     public static byte[] Wrap(ReadOnlySpan<byte> dek, MkvAlgorithm algorithm, string filename, ReadOnlySpan<byte> payload)
@@ -100,7 +100,7 @@ public static class EnvelopeCodec
         // The smallest envelope is a 52-byte header, an empty name and payload, and the shorter
         // 16-byte tag; anything below that cannot be parsed.
         if (envelope.Length < HeaderLen + 16) return null;          // smaller than minimal tag
-        if (!envelope[..MagicLen].SequenceEqual(Magic)) return null;
+        if (!envelope[..Magic.Length].SequenceEqual(Magic)) return null;
 
         var algTag = envelope[MagicLen];
         var algorithm = algTag switch { 1 => MkvAlgorithm.Aes128, 2 => MkvAlgorithm.Aes256, _ => (MkvAlgorithm?)null };
