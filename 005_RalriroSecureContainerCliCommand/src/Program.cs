@@ -22,6 +22,7 @@ public static class Program
             return verb switch
             {
                 CreateCommand.Verb => CreateCommand.Run(cliArgs, json),
+                MountCommand.Verb => MountCommand.Run(cliArgs, json),
                 UnmountCommand.Verb => UnmountCommand.Run(cliArgs, json),
                 PeekCommand.Verb => PeekCommand.Run(cliArgs, json),
                 VerifyCommand.Verb => VerifyCommand.Run(cliArgs, json),

@@ -168,6 +168,14 @@ public class CliTests : TempFolder
         var unmountText = RunProcess("unmount", "--letter", "L");
         Assert.Single(unmountText.Err.Split('\n', StringSplitOptions.RemoveEmptyEntries));
 
+        var (path, _) = Create();
+        byte[] before = File.ReadAllBytes(path);
+        var mount = RunProcess("mount", "--path", path, "--password", "pw-right", "--letter", "L:");
+        Assert.Equal(1, mount.Code);
+        Assert.Single(mount.Err.Split('\n', StringSplitOptions.RemoveEmptyEntries));
+        Assert.Equal(before, File.ReadAllBytes(path));
+        using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+
         var idle = Run("idle-watcher", "--letter", "L:", "--json");
         Assert.Equal(78, idle.Code);
         Assert.Equal("unsupported", Payload(idle.Out).GetProperty("event").GetString());
