@@ -8,7 +8,7 @@ namespace Ralriro.SecureContainer.Persistence;
 /// </summary>
 /// <remarks>
 ///   RALRIRO-FLDR v1 layout:
-///       magic    16 bytes  "RALRIRO-FLDRv1\0"
+///       magic    15 bytes  "RALRIRO-FLDRv1\0"
 ///       count     4 bytes  uint32 LE — number of entries
 ///       entries   variable: uint16 pathLen, relPath UTF-8, uint64 payloadLen, payload bytes
 ///   Empty folders are entries whose payload is empty AND relative path ends in '/'. So walking trees stays a single-pass forward read — no central directory, no random access.
