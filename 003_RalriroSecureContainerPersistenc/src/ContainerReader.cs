@@ -46,7 +46,7 @@ public static class ContainerReader
         Container container = Open(path, (stream, header) =>
         {
             byte[] footer = new byte[FooterSize];
-            long footerOffset = HeaderSize + header.DataSectorCount * header.SectorSize;
+            long footerOffset = header.TotalFileLength - FooterSize;
             stream.Seek(footerOffset, SeekOrigin.Begin);
             stream.ReadExactly(footer);
             (uint failedCount, long lockedUntilUnix) = ContainerFormatV2.ReadBfFromFooter(footer);
