@@ -130,6 +130,7 @@ public class CryptoTests
     [InlineData("aA1!", 26.2, "Weak", 26)]
     [InlineData("abcdefghijkl", 56.4, "Moderate", 56)]
     [InlineData("Abcdefghijkl1", 77.4, "Strong", 77)]
+    [InlineData("密码密码", 20.0, "Weak", 20)]
     public void Password_entropy_strength_and_score(string password, double entropy, string strength, int score)
     {
         var bits = PasswordEntropyService.CalculateEntropy(password);

@@ -22,9 +22,9 @@ public static class PasswordEntropyService
         if (password.Any(char.IsDigit))
             charsetSize += 10;
 
-        // Any character that is neither a letter nor a digit, including spaces and non-Latin
-        // symbols, adds a flat 32.
-        if (password.Any(c => char.IsLetterOrDigit(c) == false))
+        // Any character outside those classes, including spaces, symbols and letters without
+        // case such as CJK, adds a flat 32.
+        if (password.Any(c => !char.IsLower(c) && !char.IsUpper(c) && !char.IsDigit(c)))
             charsetSize += 32;
 
         // log2(pool^length) taken as length * log2(pool), which stays finite for long passwords;

@@ -125,7 +125,8 @@ public static class PlatformCryptoSeal
         // 00 08 00 00.
         creationParameters.Parameters.Add(
             new CngProperty("Length", BitConverter.GetBytes(2048), CngPropertyOptions.None));
-        var cngKey = CngKey.Create(CngAlgorithm.Rsa, name, creationParameters);
+        // RSACng takes its own copy of the key handle, so this one is released here.
+        using var cngKey = CngKey.Create(CngAlgorithm.Rsa, name, creationParameters);
         return new RSACng(cngKey);
     }
 
@@ -137,7 +138,7 @@ public static class PlatformCryptoSeal
             var provider = new CngProvider(ProviderName);
             if (!CngKey.Exists(name, provider, CngKeyOpenOptions.MachineKey))
                 return null;
-            var cngKey = CngKey.Open(name, provider, CngKeyOpenOptions.MachineKey);
+            using var cngKey = CngKey.Open(name, provider, CngKeyOpenOptions.MachineKey);
             return new RSACng(cngKey);
         }
         catch (CryptographicException)
