@@ -159,12 +159,12 @@ public sealed class Container : IDisposable
             if (_dirty)
                 WriteFooter();
             _stream.Flush(true);
-            _stream.Dispose();
         }
         finally
         {
             CryptographicOperations.ZeroMemory(_dek);
             _closed = true;
+            _stream.Dispose();
         }
     }
 

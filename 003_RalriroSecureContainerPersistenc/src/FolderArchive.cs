@@ -56,14 +56,14 @@ public static class FolderArchive
             {
                 // Only empty directories get their own entry; non-empty ones are recreated from
                 // their files' parent paths on unpack.
-                if (!Directory.EnumerateFileSystemEntries(path).GetEnumerator().MoveNext())
+                if (!Directory.EnumerateFileSystemEntries(path).Any())
                     entries.Add(new Entry { RelativePath = rel + "/", Content = [] });
                 continue;
             }
 
             byte[] content;
             try { content = File.ReadAllBytes(path); }
-            catch (IOException) { continue; }      // locked / inaccessible -- skip rather than abort whole pack
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }      // locked / inaccessible -- skip rather than abort whole pack
 
             entries.Add(new Entry { RelativePath = rel, Content = content });
             // The running total adds 10 bytes per entry for the uint16 path length and uint64
