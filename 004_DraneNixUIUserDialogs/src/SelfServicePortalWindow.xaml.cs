@@ -40,6 +40,11 @@ namespace DraneNix.UI.User.Dialogs
         private readonly string _cachePath;
         private readonly string _backendUrl;
         private readonly string _authToken;
+        /// <summary>
+        /// Counts reloads, so one that a newer reload overtook while it awaited the backend adds
+        /// nothing to the grid.
+        /// </summary>
+        private int _reloadGeneration;
 
         /// <summary>
         /// Empty backend URL or token leaves the window cache-only: Mount, Unmount and Recovery
@@ -77,6 +82,7 @@ namespace DraneNix.UI.User.Dialogs
         /// </summary>
         private async Task ReloadAsync()
         {
+            var generation = ++_reloadGeneration;
             // Cleared up front, so a failed load leaves an empty grid, never stale rows.
             Rows.Clear();
 
@@ -88,6 +94,7 @@ namespace DraneNix.UI.User.Dialogs
                 {
                     var resp = await http.GetFromJsonAsync<ContainerListResponse>(
                         "appmanagement/workspaces/containers/");
+                    if (generation != _reloadGeneration) return;
                     // A null body or missing "items" falls through to the cache even though the
                     // backend answered.
                     if (resp?.Items != null)
@@ -111,7 +118,11 @@ namespace DraneNix.UI.User.Dialogs
                     }
                 }
             }
-            catch (Exception ex) { SetStatus("Backend unreachable: " + ex.Message); }
+            catch (Exception ex)
+            {
+                if (generation != _reloadGeneration) return;
+                SetStatus("Backend unreachable: " + ex.Message);
+            }
 
             // Fallback: agent-cached state (so the SSP works offline).
             if (!string.IsNullOrEmpty(_cachePath) && File.Exists(_cachePath))
@@ -205,7 +216,7 @@ namespace DraneNix.UI.User.Dialogs
                 psi.ArgumentList.Add(_authToken);
                 // Fire-and-forget: the process is not awaited and its exit code is never checked.
                 // "Launched" means only that it started.
-                Process.Start(psi);
+                Process.Start(psi)?.Dispose();
                 SetStatus($"Mount script launched for container #{id.Value}. See agent logs for progress.");
             }
             catch (Exception ex)
