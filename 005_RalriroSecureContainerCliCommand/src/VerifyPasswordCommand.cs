@@ -69,8 +69,9 @@ public static class VerifyPasswordCommand
         }
         catch (UnauthorizedAccessException ux)
         {
-            EmitFailure(json, path, "wrong password", ux);
-            return 2;
+            // Access denied on the file makes the container unusable; it says nothing of the password.
+            EmitFailure(json, path, ux.Message, ux);
+            return 1;
         }
         catch (Exception e)
         {
