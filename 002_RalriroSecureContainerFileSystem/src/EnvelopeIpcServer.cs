@@ -32,6 +32,7 @@ public sealed class EnvelopeIpcServer : IDisposable
     private Thread? _listener;
     private readonly CancellationTokenSource _cts = new();
     private bool _disposed;
+    private bool _firstInstanceCreated;
 
     /// <summary>Construct an IPC server bound to a vault only (no FS reference).</summary>
     public EnvelopeIpcServer(Vault vault, string pipeName)
@@ -108,9 +109,11 @@ public sealed class EnvelopeIpcServer : IDisposable
             new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
             PipeAccessRights.FullControl,
             AccessControlType.Allow));
-        // Authenticated users: connect + read+write.
+        // The user who mounted the drive: connect + read+write, and the next instances of this
+        // server; other accounts can neither connect nor add instances of their own.
+        using var identity = WindowsIdentity.GetCurrent();
         security.AddAccessRule(new PipeAccessRule(
-            new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
+            identity.User!,
             PipeAccessRights.ReadWrite
                 | PipeAccessRights.CreateNewInstance
                 | PipeAccessRights.ReadExtendedAttributes
@@ -120,15 +123,19 @@ public sealed class EnvelopeIpcServer : IDisposable
                 | PipeAccessRights.ReadPermissions,
             AccessControlType.Allow));
 
-        return NamedPipeServerStreamAcl.Create(
+        // The first instance must create the pipe, so a pipe of that name made earlier by
+        // someone else makes this fail instead of serving under it.
+        var pipe = NamedPipeServerStreamAcl.Create(
             _pipeName,
             PipeDirection.InOut,
             NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte,
-            PipeOptions.Asynchronous,
+            PipeOptions.Asynchronous | (_firstInstanceCreated ? PipeOptions.None : PipeOptions.FirstPipeInstance),
             inBufferSize: 64 * 1024,
             outBufferSize: 64 * 1024,
             pipeSecurity: security);
+        _firstInstanceCreated = true;
+        return pipe;
     }
 
     private void HandleClient(NamedPipeServerStream pipe)
