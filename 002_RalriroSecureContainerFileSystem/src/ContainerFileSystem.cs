@@ -166,11 +166,13 @@ public sealed class ContainerFileSystem : IDokanOperations
         }
 
         // Directory creation (folder objects only exist if we add them,
-        // but vault path prefixes imply directories)
-        if (info.IsDirectory)
+        // but vault path prefixes imply directories). A folder is often opened without the
+        // directory flag, so a path that names no file but prefixes some is a folder too.
+        if (info.IsDirectory || (FindFile(vaultPath) is null && IsDirectory(vaultPath)))
         {
             if (!IsDirectory(vaultPath))
                 return NtStatus.ObjectPathNotFound;
+            info.IsDirectory = true;
             return NtStatus.Success;
         }
 
@@ -182,13 +184,14 @@ public sealed class ContainerFileSystem : IDokanOperations
 
         switch (mode)
         {
+            // A file still in its write session exists too, before its first commit.
             case FileMode.Open:
-                if (existing is null)
+                if (existing is null && !_writeSessions.ContainsKey(vaultPath))
                     return NtStatus.ObjectNameNotFound;
                 return NtStatus.Success;
 
             case FileMode.OpenOrCreate:
-                if (existing is null)
+                if (existing is null && !_writeSessions.ContainsKey(vaultPath))
                 {
                     if (_readOnly) return NtStatus.MediaWriteProtected;
                     StartWriteSession(vaultPath);
@@ -220,6 +223,8 @@ public sealed class ContainerFileSystem : IDokanOperations
     {
         if (info.DeletePending)
         {
+            // A pending write session is dropped too, or its commit would bring the file back.
+            _writeSessions.TryRemove(ToVaultPath(fileName), out _);
             DeleteFileInternal(ToVaultPath(fileName));
         }
 
@@ -259,6 +264,22 @@ public sealed class ContainerFileSystem : IDokanOperations
     {
         bytesRead = 0;
         var vaultPath = ToVaultPath(fileName);
+        // A file still being written reads back what has been written so far.
+        if (_writeSessions.TryGetValue(vaultPath, out var pending))
+        {
+            Taint(info.ProcessId);
+            lock (pending)
+            {
+                var available = pending.Length - offset;
+                if (available > 0)
+                {
+                    bytesRead = (int)Math.Min(buffer.Length, available);
+                    Array.Copy(pending.Data, offset, buffer, 0, bytesRead);
+                }
+            }
+            return NtStatus.Success;
+        }
+
         var entry = FindFile(vaultPath);
         if (entry is null)
             return NtStatus.ObjectNameNotFound;
@@ -292,16 +313,20 @@ public sealed class ContainerFileSystem : IDokanOperations
         }
 
         var vaultPath = ToVaultPath(fileName);
-        var session = _writeSessions.GetOrAdd(vaultPath, _ => new WriteSession());
+        var session = _writeSessions.GetOrAdd(vaultPath, StoredContentSession);
 
         var newEnd = offset + buffer.Length;
         if (newEnd > int.MaxValue)
             throw new IOException("V1 does not support files > 2 GiB through Dokan.");
 
-        session.EnsureLength((int)newEnd);
-        Array.Copy(buffer, 0, session.Data, (int)offset, buffer.Length);
-        if (newEnd > session.LengthOverride)
-            session.LengthOverride = (int)newEnd;
+        // Driver threads may write to one file at once; the buffer swap and length go together.
+        lock (session)
+        {
+            session.EnsureLength((int)newEnd);
+            Array.Copy(buffer, 0, session.Data, (int)offset, buffer.Length);
+            if (newEnd > session.LengthOverride)
+                session.LengthOverride = (int)newEnd;
+        }
         bytesWritten = buffer.Length;
         return NtStatus.Success;
     }
@@ -318,12 +343,15 @@ public sealed class ContainerFileSystem : IDokanOperations
             return NtStatus.MediaWriteProtected;
 
         var vaultPath = ToVaultPath(fileName);
-        var session = _writeSessions.GetOrAdd(vaultPath, _ => new WriteSession());
+        var session = _writeSessions.GetOrAdd(vaultPath, StoredContentSession);
         if (length > int.MaxValue)
             throw new IOException("V1 file size limit (2 GiB).");
 
-        session.EnsureLength((int)length);
-        session.LengthOverride = (int)length;
+        lock (session)
+        {
+            session.EnsureLength((int)length);
+            session.LengthOverride = (int)length;
+        }
         return NtStatus.Success;
     }
 
@@ -349,6 +377,21 @@ public sealed class ContainerFileSystem : IDokanOperations
                 CreationTime = DateTime.UtcNow,
                 LastAccessTime = DateTime.UtcNow,
                 LastWriteTime = DateTime.UtcNow
+            };
+            return NtStatus.Success;
+        }
+
+        // A file still being written has the length written so far, and exists before its commit.
+        if (_writeSessions.TryGetValue(vaultPath, out var pending))
+        {
+            fileInfo = new FileInformation
+            {
+                FileName = Path.GetFileName(vaultPath),
+                Attributes = FileAttributes.Normal,
+                Length = pending.Length,
+                CreationTime = DateTime.UtcNow,
+                LastWriteTime = DateTime.UtcNow,
+                LastAccessTime = DateTime.UtcNow
             };
             return NtStatus.Success;
         }
@@ -507,7 +550,17 @@ public sealed class ContainerFileSystem : IDokanOperations
 
         var sourceEntry = FindFile(oldPath);
         if (sourceEntry is null)
-            return NtStatus.ObjectNameNotFound;
+        {
+            // A folder exists only as its files' path prefix, so moving it moves each file in it.
+            if (!IsDirectory(oldPath))
+                return NtStatus.ObjectNameNotFound;
+            if (IsDirectory(newPath) || FindFile(newPath) is not null)
+                return NtStatus.ObjectNameCollision;
+            var prefix = oldPath + "/";
+            foreach (var file in _vault.Files.Where(f => f.Path.StartsWith(prefix, StringComparison.Ordinal)))
+                MoveFile(file.Path, newPath + "/" + file.Path[prefix.Length..], replace, info);
+            return NtStatus.Success;
+        }
 
         var destEntry = FindFile(newPath);
         if (destEntry is not null && !replace)
@@ -574,8 +627,9 @@ public sealed class ContainerFileSystem : IDokanOperations
                 sec = new DirectorySecurity();
             }
 
-            // Give Everyone full control — this is a private container controlled by the owner.
-            sec.SetSecurityDescriptorSddlForm("O:BAG:BAD:(A;;FA;;;WD)");
+            // Full control for SYSTEM and the user who mounted the drive, and no one else.
+            using var identity = WindowsIdentity.GetCurrent();
+            sec.SetSecurityDescriptorSddlForm($"O:BAG:BAD:(A;;FA;;;SY)(A;;FA;;;{identity.User!.Value})");
 
             security = sec;
             return NtStatus.Success;
@@ -604,6 +658,23 @@ public sealed class ContainerFileSystem : IDokanOperations
     private void StartWriteSession(string vaultPath)
     {
         _writeSessions[vaultPath] = new WriteSession();
+    }
+
+    /// <summary>
+    /// A write session for a file that was opened rather than created starts from its stored
+    /// content, so a write at some offset keeps the bytes around it.
+    /// </summary>
+    private WriteSession StoredContentSession(string vaultPath)
+    {
+        var session = new WriteSession();
+        if (FindFile(vaultPath) is null)
+            return session;
+        lock (_vaultLock)
+        {
+            session.Data = _vault.ReadAllBytes(vaultPath);
+        }
+        session.LengthOverride = session.Data.Length;
+        return session;
     }
 
     private void CommitWriteSession(string vaultPath, WriteSession session)
@@ -638,6 +709,7 @@ public sealed class ContainerFileSystem : IDokanOperations
     {
         public byte[] Data = [];
         public int LengthOverride = -1;
+        public int Length => LengthOverride >= 0 ? LengthOverride : Data.Length;
 
         public void EnsureLength(int needed)
         {

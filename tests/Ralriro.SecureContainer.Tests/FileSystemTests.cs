@@ -94,6 +94,71 @@ public class FileSystemTests : TempFolder
     }
 
     [Fact]
+    public void A_file_opened_and_written_at_an_offset_keeps_its_other_bytes()
+    {
+        using var vault = NewVault();
+        var fs = new ContainerFileSystem(vault);
+        Write(fs, "\\note.txt", "hello world"u8.ToArray());
+
+        Assert.Equal(NtStatus.Success, fs.CreateFile("\\note.txt", DokanFileAccess.GenericWrite, FileShare.None, FileMode.Open, FileOptions.None, FileAttributes.Normal, _info));
+        fs.WriteFile("\\note.txt", "J"u8.ToArray(), out _, 0, _info);
+        fs.Cleanup("\\note.txt", _info);
+
+        Assert.Equal("Jello world"u8.ToArray(), Read(fs, "\\note.txt"));
+    }
+
+    [Fact]
+    public void A_file_being_written_exists_reads_back_and_stays_deleted_once_deleted()
+    {
+        using var vault = NewVault();
+        var fs = new ContainerFileSystem(vault);
+        fs.CreateFile("\\draft.txt", DokanFileAccess.GenericWrite, FileShare.None, FileMode.CreateNew, FileOptions.None, FileAttributes.Normal, _info);
+        fs.WriteFile("\\draft.txt", "draft"u8.ToArray(), out _, 0, _info);
+
+        Assert.Equal(NtStatus.Success, fs.GetFileInformation("\\draft.txt", out FileInformation information, _info));
+        Assert.Equal(5, information.Length);
+        Assert.Equal("draft"u8.ToArray(), Read(fs, "\\draft.txt"));
+        Assert.Equal(NtStatus.Success, fs.CreateFile("\\draft.txt", DokanFileAccess.GenericRead, FileShare.Read, FileMode.Open, FileOptions.None, FileAttributes.Normal, _info));
+
+        fs.Cleanup("\\draft.txt", new DriverFileInfo { DeletePending = true });
+        Assert.Empty(vault.Files);
+    }
+
+    [Fact]
+    public void Writes_from_many_driver_threads_to_one_file_all_land()
+    {
+        using var vault = NewVault();
+        var fs = new ContainerFileSystem(vault);
+        byte[] content = Enumerable.Range(0, 256 * 1024).Select(i => (byte)(i * 7 + i / 1024)).ToArray();
+
+        for (int round = 0; round < 8; round++)
+        {
+            fs.CreateFile("\\big.bin", DokanFileAccess.GenericWrite, FileShare.None, FileMode.Create, FileOptions.None, FileAttributes.Normal, _info);
+            Parallel.For(0, 1024, block => fs.WriteFile("\\big.bin", content[(block * 256)..((block + 1) * 256)], out _, block * 256, _info));
+            fs.Cleanup("\\big.bin", _info);
+
+            Assert.Equal(content, vault.ReadAllBytes("big.bin"));
+        }
+    }
+
+    [Fact]
+    public void A_folder_opens_without_the_directory_flag_and_moves_with_its_files()
+    {
+        using var vault = NewVault();
+        var fs = new ContainerFileSystem(vault);
+        Write(fs, "\\docs\\a.txt", [1]);
+        Write(fs, "\\docs\\deep\\b.txt", [2]);
+        var folderInfo = new DriverFileInfo();
+
+        Assert.Equal(NtStatus.Success, fs.CreateFile("\\docs", DokanFileAccess.GenericRead, FileShare.Read, FileMode.OpenOrCreate, FileOptions.None, FileAttributes.Normal, folderInfo));
+        Assert.True(folderInfo.IsDirectory);
+        fs.Cleanup("\\docs", folderInfo);
+
+        Assert.Equal(NtStatus.Success, fs.MoveFile("\\docs", "\\papers", false, _info));
+        Assert.Equal(["papers/a.txt", "papers/deep/b.txt"], vault.Files.Select(f => f.Path).Order());
+    }
+
+    [Fact]
     public void A_read_only_drive_refuses_writes_with_media_write_protected()
     {
         using var vault = NewVault();
