@@ -514,7 +514,7 @@ public sealed class ContainerFileSystem : IDokanOperations
 
         var vaultPath = ToVaultPath(fileName);
         var entry = FindFile(vaultPath);
-        return entry is not null ? NtStatus.Success : NtStatus.ObjectNameNotFound;
+        return entry is not null || _writeSessions.ContainsKey(vaultPath) ? NtStatus.Success : NtStatus.ObjectNameNotFound;
     }
 
     public NtStatus DeleteDirectory(string fileName, IDokanFileInfo info)

@@ -120,6 +120,7 @@ public class FileSystemTests : TempFolder
         Assert.Equal("draft"u8.ToArray(), Read(fs, "\\draft.txt"));
         Assert.Equal(NtStatus.Success, fs.CreateFile("\\draft.txt", DokanFileAccess.GenericRead, FileShare.Read, FileMode.Open, FileOptions.None, FileAttributes.Normal, _info));
 
+        Assert.Equal(NtStatus.Success, fs.DeleteFile("\\draft.txt", _info));
         fs.Cleanup("\\draft.txt", new DriverFileInfo { DeletePending = true });
         Assert.Empty(vault.Files);
     }
