@@ -165,10 +165,12 @@ public sealed class ContainerFileSystem : IDokanOperations
             return NtStatus.Success;
         }
 
+        var existing = FindFile(vaultPath);
+
         // Directory creation (folder objects only exist if we add them,
         // but vault path prefixes imply directories). A folder is often opened without the
         // directory flag, so a path that names no file but prefixes some is a folder too.
-        if (info.IsDirectory || (FindFile(vaultPath) is null && IsDirectory(vaultPath)))
+        if (info.IsDirectory || (existing is null && IsDirectory(vaultPath)))
         {
             if (!IsDirectory(vaultPath))
                 return NtStatus.ObjectPathNotFound;
@@ -177,7 +179,6 @@ public sealed class ContainerFileSystem : IDokanOperations
         }
 
         // Opening a real vault entry with read-type access taints the caller.
-        var existing = FindFile(vaultPath);
         const long readFlags = 0x80000000L | 0x10000000L | 0x02000000L | 0x00000020L | 0x00000001L;
         if (existing is not null && ((long)access & readFlags) != 0)
             Taint(info.ProcessId);
