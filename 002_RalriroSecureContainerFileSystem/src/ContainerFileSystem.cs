@@ -233,7 +233,7 @@ public sealed class ContainerFileSystem : IDokanOperations
         var vaultPath = ToVaultPath(fileName);
         if (_writeSessions.TryRemove(vaultPath, out var session))
         {
-            var len = session.LengthOverride >= 0 ? session.LengthOverride : session.Data.Length;
+            var len = session.Length;
             if (len > 0)
             {
                 // Written content that looks like an envelope is unwrapped into the vault.
@@ -680,7 +680,7 @@ public sealed class ContainerFileSystem : IDokanOperations
 
     private void CommitWriteSession(string vaultPath, WriteSession session)
     {
-        var len = session.LengthOverride >= 0 ? session.LengthOverride : session.Data.Length;
+        var len = session.Length;
         if (len < 0)
             return;
 
