@@ -12,7 +12,7 @@ namespace Ralriro.SecureContainer.Persistence;
 /// <remarks>
 /// Envelope layout:
 ///   magic      16 bytes   "RALRIRO-ENV-V1\0" (15 bytes) and a zero byte
-///   algorithm   1 byte    1 = AES-128, 2 = AES-256
+///   algorithm   1 byte    1 = MKV128, 2 = MKV256
 ///   reserved    1 byte    0
 ///   nameLen     2 bytes   uint16 LE — UTF-8 length of original filename (so we can restore it)
 ///   nonce      24 bytes   CTR seed (generated per-seal)
@@ -53,14 +53,14 @@ public static class EnvelopeCodec
             RandomNumberGenerator.Fill(nonce);
 
             var tagSize = TagSizeFor(algorithm);
-            // Example: name "a.txt" (5 bytes), 100-byte payload, AES-256 gives 52 + 5 + 100 + 32 =
+            // Example: name "a.txt" (5 bytes), 100-byte payload, MKV256 gives 52 + 5 + 100 + 32 =
             // 189 bytes.
             var total = HeaderLen + nameBytes.Length + payload.Length + tagSize;
             var envelope = new byte[total];
 
             // Header
             Magic.CopyTo(envelope.AsSpan(0, MagicLen));
-            envelope[MagicLen]      = (byte)((algorithm == MkvAlgorithm.Aes256) ? 2 : 1);  // 1=AES128, 2=AES256
+            envelope[MagicLen]      = (byte)((algorithm == MkvAlgorithm.Mkv256) ? 2 : 1);  // 1=MKV128, 2=MKV256
             envelope[MagicLen + 1]  = 0;
             BinaryPrimitives.WriteUInt16LittleEndian(envelope.AsSpan(MagicLen + 2, 2), (ushort)nameBytes.Length);
             nonce.CopyTo(envelope.AsSpan(MagicLen + 4, NonceCap));
@@ -82,7 +82,7 @@ public static class EnvelopeCodec
                 cmac.Update(envelope.AsSpan(0, ctOffset + payload.Length));
                 var tagFull = new byte[cmac.TagSizeBytes];
                 cmac.Finish(tagFull);
-                // The tag is the first tagSize bytes of the CMAC output; with AES-256 this
+                // The tag is the first tagSize bytes of the CMAC output; with MKV256 this
                 // presumes TagSizeBytes is at least 32.
                 tagFull.AsSpan(0, tagSize).CopyTo(envelope.AsSpan(ctOffset + payload.Length, tagSize));
                 return envelope;
@@ -103,7 +103,7 @@ public static class EnvelopeCodec
         if (!envelope[..Magic.Length].SequenceEqual(Magic)) return null;
 
         var algTag = envelope[MagicLen];
-        var algorithm = algTag switch { 1 => MkvAlgorithm.Aes128, 2 => MkvAlgorithm.Aes256, _ => (MkvAlgorithm?)null };
+        var algorithm = algTag switch { 1 => MkvAlgorithm.Mkv128, 2 => MkvAlgorithm.Mkv256, _ => (MkvAlgorithm?)null };
         if (algorithm is null) return null;
 
         var nameLen = BinaryPrimitives.ReadUInt16LittleEndian(envelope.Slice(MagicLen + 2, 2));
@@ -116,7 +116,7 @@ public static class EnvelopeCodec
 
         var tagSize = TagSizeFor(algorithm.Value);
         // The declared lengths must account for every byte exactly; trailing or missing bytes
-        // reject the envelope before any key work. Example: name 8, ciphertext 100, AES-128 gives
+        // reject the envelope before any key work. Example: name 8, ciphertext 100, MKV128 gives
         // 52 + 8 + 100 + 16 = 176.
         var expectedSize = HeaderLen + nameLen + totalLen + tagSize;
         if (envelope.Length != expectedSize) return null;
@@ -157,8 +157,8 @@ public static class EnvelopeCodec
         finally { CryptographicOperations.ZeroMemory(sealKey); }
     }
 
-    static int KeySizeFor(MkvAlgorithm a) => a == MkvAlgorithm.Aes256 ? 32 : 16;
-    static int TagSizeFor(MkvAlgorithm a) => a == MkvAlgorithm.Aes256 ? 32 : 16;
+    static int KeySizeFor(MkvAlgorithm a) => a == MkvAlgorithm.Mkv256 ? 32 : 16;
+    static int TagSizeFor(MkvAlgorithm a) => a == MkvAlgorithm.Mkv256 ? 32 : 16;
 
     static byte[] DeriveSealKey(ReadOnlySpan<byte> dek, int keyBytes)
     {

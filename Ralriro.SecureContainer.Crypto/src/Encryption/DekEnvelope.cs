@@ -84,7 +84,7 @@ public sealed class DekEnvelope
             outputLength: _aead.KeySizeBytes,
             salt: Encoding.UTF8.GetBytes("MKV-RECOVERY-KEK-V1"),
             // Bind the derived key to the algorithm so a recovery key bound to
-            // an AES-GCM container cannot be replayed against an XChaCha container.
+            // an MKV128 container cannot be replayed against an MKV256 container.
             info: Encoding.UTF8.GetBytes(_aead.AlgorithmId ?? string.Empty));
     }
 
