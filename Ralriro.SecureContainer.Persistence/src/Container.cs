@@ -183,7 +183,7 @@ public sealed class Container : IDisposable
 
         // V1 footers leave the lockout area zero-filled.
         if (IsV2)
-            ContainerFormatV2.WriteBfIntoFooter(footer, BruteforceFailedCount, BruteforceLockedUntilUnix);
+            ContainerFormatV2.WriteBruteforceIntoFooter(footer, BruteforceFailedCount, BruteforceLockedUntilUnix);
 
         lock (_ioLock)
         {
@@ -211,7 +211,7 @@ public sealed class Container : IDisposable
             }
         }
 
-        return ContainerFormatV2.ReadBfFromFooter(footer);
+        return ContainerFormatV2.ReadBruteforceFromFooter(footer);
     }
 
     public void SetFooterBruteforce(uint failedCount, long lockedUntilUnix)
@@ -239,7 +239,7 @@ public sealed class Container : IDisposable
                 total += read;
             }
 
-            ContainerFormatV2.WriteBfIntoFooter(footer, failedCount, lockedUntilUnix);
+            ContainerFormatV2.WriteBruteforceIntoFooter(footer, failedCount, lockedUntilUnix);
 
             _stream.Seek(HeaderSize + DataRegionLength, SeekOrigin.Begin);
             _stream.Write(footer);

@@ -19,8 +19,8 @@ public static class ContainerFormatV2
         /// <summary>
         /// 4-byte unsigned count at 64, then 8-byte signed Unix time at 68, both little-endian.
         /// </summary>
-        public const int BfFailedCount = 64;
-        public const int BfLockedUntilUnix = 68;
+        public const int BruteforceFailedCount = 64;
+        public const int BruteforceLockedUntilUnix = 68;
     }
 
     public static bool IsKnownMagic(ReadOnlySpan<byte> headerStart)
@@ -30,22 +30,22 @@ public static class ContainerFormatV2
                 || headerStart.Slice(0, Magic.Length).SequenceEqual(Magic));
     }
 
-    public static (uint FailedCount, long LockedUntilUnix) ReadBfFromFooter(ReadOnlySpan<byte> footer)
+    public static (uint FailedCount, long LockedUntilUnix) ReadBruteforceFromFooter(ReadOnlySpan<byte> footer)
     {
         if (footer.Length < 4096)
             throw new ArgumentException("footer must be at least 4 KiB.", nameof(footer));
 
-        uint failedCount = BinaryPrimitives.ReadUInt32LittleEndian(footer[FooterOffsets.BfFailedCount..]);
-        long lockedUntilUnix = BinaryPrimitives.ReadInt64LittleEndian(footer[FooterOffsets.BfLockedUntilUnix..]);
+        uint failedCount = BinaryPrimitives.ReadUInt32LittleEndian(footer[FooterOffsets.BruteforceFailedCount..]);
+        long lockedUntilUnix = BinaryPrimitives.ReadInt64LittleEndian(footer[FooterOffsets.BruteforceLockedUntilUnix..]);
         return (failedCount, lockedUntilUnix);
     }
 
-    public static void WriteBfIntoFooter(Span<byte> footer, uint failedCount, long lockedUntilUnix)
+    public static void WriteBruteforceIntoFooter(Span<byte> footer, uint failedCount, long lockedUntilUnix)
     {
         if (footer.Length < 4096)
             throw new ArgumentException("footer must be at least 4 KiB.", nameof(footer));
 
-        BinaryPrimitives.WriteUInt32LittleEndian(footer[FooterOffsets.BfFailedCount..], failedCount);
-        BinaryPrimitives.WriteInt64LittleEndian(footer[FooterOffsets.BfLockedUntilUnix..], lockedUntilUnix);
+        BinaryPrimitives.WriteUInt32LittleEndian(footer[FooterOffsets.BruteforceFailedCount..], failedCount);
+        BinaryPrimitives.WriteInt64LittleEndian(footer[FooterOffsets.BruteforceLockedUntilUnix..], lockedUntilUnix);
     }
 }

@@ -49,7 +49,7 @@ public static class ContainerReader
             long footerOffset = header.TotalFileLength - FooterSize;
             stream.Seek(footerOffset, SeekOrigin.Begin);
             stream.ReadExactly(footer);
-            (uint failedCount, long lockedUntilUnix) = ContainerFormatV2.ReadBfFromFooter(footer);
+            (uint failedCount, long lockedUntilUnix) = ContainerFormatV2.ReadBruteforceFromFooter(footer);
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             if (lockedUntilUnix > now)
                 throw new BruteforceLockedException(failedCount, lockedUntilUnix);
@@ -63,7 +63,7 @@ public static class ContainerReader
                 failedCount++;
                 if (failedCount >= maxAttempts)
                     lockedUntilUnix = now + lockoutSeconds;
-                ContainerFormatV2.WriteBfIntoFooter(footer, failedCount, lockedUntilUnix);
+                ContainerFormatV2.WriteBruteforceIntoFooter(footer, failedCount, lockedUntilUnix);
                 stream.Seek(footerOffset, SeekOrigin.Begin);
                 stream.Write(footer);
                 stream.Flush(true);

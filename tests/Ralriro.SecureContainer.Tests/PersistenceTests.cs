@@ -62,7 +62,7 @@ public class PersistenceTests : TempFolder
         long footerOffset = ContainerReader.PeekHeader(path).TotalFileLength - 4096;
         using (var file = File.OpenWrite(path))
         {
-            file.Seek(footerOffset + ContainerFormatV2.FooterOffsets.BfLockedUntilUnix, SeekOrigin.Begin);
+            file.Seek(footerOffset + ContainerFormatV2.FooterOffsets.BruteforceLockedUntilUnix, SeekOrigin.Begin);
             file.Write(BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 1));
         }
 
