@@ -123,7 +123,7 @@ public class CryptoTests
         Assert.IsType<Argon2KeyDerivationService>(KeyDerivationFactory.Create(KdfType.Argon2id));
         Assert.IsType<Pbkdf2KeyDerivationService>(KeyDerivationFactory.Create(KdfType.Pbkdf2));
         var argon = Assert.IsType<Argon2KeyDerivationService>(KeyDerivationFactory.Create(KdfParameters.Strong));
-        Assert.Equal((512, 6, 4), (argon._memory, argon._iterations, argon._parallelism));
+        Assert.Equal((512, 6, 4), (argon.MemoryMB, argon.Iterations, argon.Parallelism));
     }
 
     [Theory]

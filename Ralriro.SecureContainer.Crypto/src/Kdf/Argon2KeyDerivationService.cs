@@ -6,9 +6,9 @@ namespace Ralriro.SecureContainer.Crypto.Kdf;
 
 public class Argon2KeyDerivationService : IKeyDerivationService
 {
-    public readonly int _memory;
-    public readonly int _iterations;
-    public readonly int _parallelism;
+    public readonly int MemoryMB;
+    public readonly int Iterations;
+    public readonly int Parallelism;
 
     /// <summary>
     /// memory is in MiB, because it is multiplied by 1024 into the KiB count Argon2 expects; the
@@ -16,9 +16,9 @@ public class Argon2KeyDerivationService : IKeyDerivationService
     /// </summary>
     public Argon2KeyDerivationService(int memory = 8, int iterations = 60000, int parallelism = 1)
     {
-        _memory = memory;
-        _iterations = iterations;
-        _parallelism = parallelism;
+        MemoryMB = memory;
+        Iterations = iterations;
+        Parallelism = parallelism;
     }
 
     public byte[] DeriveKey(
@@ -31,9 +31,9 @@ public class Argon2KeyDerivationService : IKeyDerivationService
         var argon2 = new Argon2id(Encoding.UTF8.GetBytes(password))
         {
             Salt = salt,
-            MemorySize = _memory * 1024,
-            Iterations = _iterations,
-            DegreeOfParallelism = _parallelism
+            MemorySize = MemoryMB * 1024,
+            Iterations = Iterations,
+            DegreeOfParallelism = Parallelism
         };
 
         return argon2.GetBytes(keySize);
