@@ -1,3 +1,4 @@
+using Ralriro.SecureContainer.Crypto.Encryption;
 using Ralriro.SecureContainer.Persistence;
 
 namespace Ralriro.SecureContainer.Cli.Commands;
@@ -15,12 +16,12 @@ public static class PeekCommand
         var path = args.Required("path");
         var header = ContainerReader.PeekHeader(path);
 
-        // Any algorithm id other than 2 is labelled MKV128, so an unknown id still reads as
+        // Any algorithm id other than MKV256's is labelled MKV128, so an unknown id still reads as
         // MKV128; algorithm_id carries the raw value for that case.
         var payload = new
         {
             path,
-            algorithm = header.Algorithm == 2 ? "MKV256" : "MKV128",
+            algorithm = header.Algorithm == (int)MkvAlgorithm.Mkv256 ? "MKV256" : "MKV128",
             algorithm_id = header.Algorithm,
             key_size_bytes = header.KeySizeBytes,
             sector_size = header.SectorSize,

@@ -131,7 +131,7 @@ public sealed class ContainerFileSystem : IDokanOperations
         IDokanFileInfo info)
     {
         var sectorSize = _vault.SectorSize;
-        var dataSectors = _vault.DataSectorCount - 256L; // minus reserved envelope region
+        var dataSectors = _vault.DataSectorCount - ContainerWriter.ReservedSectors; // minus the vault index sectors
         var usedSectors = 0L;
 
         lock (_vaultLock)
@@ -179,8 +179,8 @@ public sealed class ContainerFileSystem : IDokanOperations
         }
 
         // Opening a real vault entry with read-type access taints the caller.
-        const long readFlags = 0x80000000L | 0x10000000L | 0x02000000L | 0x00000020L | 0x00000001L;
-        if (existing is not null && ((long)access & readFlags) != 0)
+        const DokanFileAccess readFlags = DokanFileAccess.GenericRead | DokanFileAccess.GenericAll | DokanFileAccess.MaximumAllowed | DokanFileAccess.Execute | DokanFileAccess.ReadData;
+        if (existing is not null && (access & readFlags) != 0)
             Taint(info.ProcessId);
 
         switch (mode)

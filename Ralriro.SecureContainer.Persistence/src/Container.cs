@@ -35,7 +35,7 @@ public sealed class Container : IDisposable
 
     public long DataRegionLength => Header.DataSectorCount * Header.SectorSize;
 
-    public bool IsV2 => Header.FormatVersionFound >= 2;
+    public bool IsV2 => Header.FormatVersionFound >= ContainerFormatV2.FormatVersion;
 
     public uint BruteforceFailedCount { get; private set; }
 

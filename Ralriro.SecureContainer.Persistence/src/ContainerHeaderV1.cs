@@ -28,7 +28,7 @@ public sealed class ContainerHeaderV1
     /// <summary>
     /// Set from the magic by Parse; 1 when built in code without it.
     /// </summary>
-    public int FormatVersionFound { get; init; } = 1;
+    public int FormatVersionFound { get; init; } = ContainerFormatV1.FormatVersion;
 
     /// <summary>
     /// Header plus data plus footer, e.g. 10 sectors of 4096 bytes give 4096 + 40960 + 4096 =
@@ -49,11 +49,11 @@ public sealed class ContainerHeaderV1
             throw new ArgumentException("Header buffer too small.", nameof(dest));
 
         // Only exactly 2 selects the V2 magic and version; any other value is written as V1.
-        bool isV2 = FormatVersionFound == 2;
+        bool isV2 = FormatVersionFound == ContainerFormatV2.FormatVersion;
         byte[] magic = isV2 ? ContainerFormatV2.Magic : ContainerFormatV1.Magic;
         magic.CopyTo(dest);
 
-        BinaryPrimitives.WriteInt32LittleEndian(dest[16..], isV2 ? 2 : 1);
+        BinaryPrimitives.WriteInt32LittleEndian(dest[16..], isV2 ? ContainerFormatV2.FormatVersion : ContainerFormatV1.FormatVersion);
         BinaryPrimitives.WriteInt32LittleEndian(dest[20..], Algorithm);
         BinaryPrimitives.WriteInt32LittleEndian(dest[24..], KeySizeBytes);
         BinaryPrimitives.WriteInt32LittleEndian(dest[28..], SectorSize);
@@ -100,7 +100,7 @@ public sealed class ContainerHeaderV1
             throw new InvalidDataException("Container magic mismatch — not a Ralriro MKV (v1 or v2) container.");
 
         int version = BinaryPrimitives.ReadInt32LittleEndian(headerBytes[16..]);
-        if (version != 1 && version != 2)
+        if (version != ContainerFormatV1.FormatVersion && version != ContainerFormatV2.FormatVersion)
             throw new InvalidDataException($"Unsupported container version {version}.");
 
         int sectorSize = BinaryPrimitives.ReadInt32LittleEndian(headerBytes[28..]);
@@ -140,7 +140,7 @@ public sealed class ContainerHeaderV1
             KekWrappedDek = kekWrappedDek,
             RecoveryKekWrappedDek = recoveryKekWrappedDek,
             RecoveryKeyFingerprint = headerBytes.Slice(648, 32).ToArray(),
-            FormatVersionFound = isV2 ? 2 : 1,
+            FormatVersionFound = isV2 ? ContainerFormatV2.FormatVersion : ContainerFormatV1.FormatVersion,
         };
     }
 

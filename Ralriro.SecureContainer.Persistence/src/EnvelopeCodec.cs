@@ -27,7 +27,7 @@ public static class EnvelopeCodec
     static readonly byte[] SealInfo = "ralriro-envelope-seal-v1"u8.ToArray();
 
     const int MagicLen = 16;
-    const int HeaderLen = MagicLen + 1 + 1 + 2 + 24 + 8;    // 52
+    const int HeaderLen = MagicLen + 1 + 1 + 2 + NonceCap + 8;    // 52
     const int NonceCap = 24;
 
     /// <summary>

@@ -39,9 +39,8 @@ public sealed class MkvCtrCipher : IDisposable
         int offset = 0;
         while (offset < input.Length)
         {
-            int counterFieldOffset = _blockSize - 8;
             // The counter field is rewritten each block while the nonce prefix stays fixed.
-            BinaryPrimitives.WriteUInt64BigEndian(counterBlock.Slice(counterFieldOffset, _blockSize - counterFieldOffset), counter);
+            BinaryPrimitives.WriteUInt64BigEndian(counterBlock.Slice(NonceSizeBytes), counter);
             _cipher.EncryptBlock(counterBlock, keystreamBlock);
 
             // The final block may be partial; unused keystream bytes are discarded.
