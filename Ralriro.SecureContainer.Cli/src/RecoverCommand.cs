@@ -16,14 +16,14 @@ public static class RecoverCommand
     public static int Run(CliArgs args, bool json)
     {
         var path = args.Required("path");
-        var rkBase64 = args.Required("recovery-key");
+        var recoveryKeyBase64 = args.Required("recovery-key");
 
-        byte[] rkBytes;
+        byte[] recoveryKey;
         try
         {
             // Only a Base64 format error becomes a usage error; a key that decodes but fails to
             // unwrap the recovery slot fails inside OpenWithRecoveryKey instead.
-            rkBytes = Convert.FromBase64String(rkBase64);
+            recoveryKey = Convert.FromBase64String(recoveryKeyBase64);
         }
         catch (FormatException ex)
         {
@@ -32,7 +32,7 @@ public static class RecoverCommand
 
         // Validate against the container header — this checks recovery-slot
         // unwrap and global integrity tag.
-        using (var container = ContainerReader.OpenWithRecoveryKey(path, rkBytes))
+        using (var container = ContainerReader.OpenWithRecoveryKey(path, recoveryKey))
         {
             // Integrity is checked before any new-password handling, so exit code 3 always means
             // the key and the integrity tag were both valid.

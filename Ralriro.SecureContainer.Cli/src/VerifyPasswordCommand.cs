@@ -39,12 +39,12 @@ public static class VerifyPasswordCommand
         {
             // Values that fail to parse become 0, e.g. "--max-attempts abc" still selects the
             // hardened path with a limit of 0.
-            using var c = hardened
+            using var container = hardened
                 ? ContainerReader.OpenWithPasswordHardened(
                     path,
                     password,
-                    uint.TryParse(maxAttemptsRaw, out uint mf)  ? mf  : 0,
-                    int.TryParse(lockoutSecsRaw, out int lf)    ? lf  : 0)
+                    uint.TryParse(maxAttemptsRaw, out uint maxAttempts) ? maxAttempts : 0,
+                    int.TryParse(lockoutSecsRaw, out int lockoutSeconds) ? lockoutSeconds : 0)
                 : ContainerReader.OpenWithPassword(path, password);
 
             if (json)
