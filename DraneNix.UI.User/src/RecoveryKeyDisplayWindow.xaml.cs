@@ -149,8 +149,7 @@ public partial class RecoveryKeyDisplayWindow : Window
         if (bold) run.FontWeight = FontWeights.Bold;
         if (italic) run.FontStyle = FontStyles.Italic;
         if (mono) run.FontFamily = new FontFamily("Consolas");
-        var p = new Paragraph(run) { Margin = new Thickness(0, 4, 0, 4) };
-        return p;
+        return new Paragraph(run) { Margin = new Thickness(0, 4, 0, 4) };
     }
 
     private static string Sanitize(string s)

@@ -86,12 +86,11 @@ namespace DraneNix.UI.User.Dialogs
             // Plain replacement, in this order. Values inserted earlier are scanned again, so a
             // user name containing "{{label}}" would be expanded. Unknown placeholders stay as
             // literal text.
-            var rendered = _template
+            WmText.Text = _template
                 .Replace("{{user}}", _user)
                 .Replace("{{timestamp}}", stamp)
                 .Replace("{{label}}", _label)
                 .Replace("{{workspace}}", _workspace);
-            WmText.Text = rendered;
         }
     }
 }

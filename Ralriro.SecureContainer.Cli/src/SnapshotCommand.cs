@@ -39,7 +39,7 @@ public static class SnapshotCommand
 
         // Confirm the source opens with the supplied password before we
         // copy bytes — surfaces "wrong password" before anything is written.
-        using (var c = ContainerReader.OpenWithPassword(path, password))
+        using (ContainerReader.OpenWithPassword(path, password))
         {
         }
         // Copy with SHA-256 in one streaming pass.

@@ -168,7 +168,7 @@ public static class EnvelopeCodec
         var prk = hmac.ComputeHash(SealInfo);
         // For 16- or 32-byte keys the HMAC output is cut directly and HKDF is never reached; the
         // returned slice is a new array, which callers zero.
-        if (keyBytes <= prk.Length) { var sub = prk[..keyBytes]; return sub; }
+        if (keyBytes <= prk.Length) return prk[..keyBytes];
         var output = new byte[keyBytes];
         HKDF.Expand(HashAlgorithmName.SHA256, prk, output, SealInfo);
         CryptographicOperations.ZeroMemory(prk);

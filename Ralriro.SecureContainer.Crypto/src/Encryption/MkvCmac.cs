@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 
 namespace Ralriro.SecureContainer.Crypto.Encryption;
 
-public sealed partial class MkvCmac : IDisposable
+public sealed class MkvCmac : IDisposable
 {
     private readonly IMkvBlockCipher _cipher;
     private readonly byte[] _k1;
