@@ -121,13 +121,12 @@ public static class EnvelopeCodec
         var expectedSize = HeaderLen + nameLen + totalLen + tagSize;
         if (envelope.Length != expectedSize) return null;
 
-        var nameStart = HeaderLen;
-        var name = Encoding.UTF8.GetString(envelope.Slice(nameStart, nameLen));
+        var name = Encoding.UTF8.GetString(envelope.Slice(HeaderLen, nameLen));
         // Checked only after decoding, so a zero nameLen also rejects the envelope; Wrap never
         // writes an empty name.
         if (string.IsNullOrEmpty(name)) return null;
 
-        var ctOffset = nameStart + nameLen;
+        var ctOffset = HeaderLen + nameLen;
         var sealKey = DeriveSealKey(dek, KeySizeFor(algorithm.Value));
         try
         {

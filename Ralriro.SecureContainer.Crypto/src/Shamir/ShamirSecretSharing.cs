@@ -127,10 +127,8 @@ public static class ShamirSecretSharing
     private static byte GfMul(byte a, byte b)
     {
         if (a == 0 || b == 0) return 0;
-        int logA = LogTable[a];
-        int logB = LogTable[b];
-        int idx = logA + logB; // up to 508
-        return ExpTable[idx]; // ExpTable has 512 entries — no modulo needed
+        // log a + log b is at most 508; ExpTable has 512 entries — no modulo needed
+        return ExpTable[LogTable[a] + LogTable[b]];
     }
 
     private static byte GfInverse(byte a)
